@@ -7,6 +7,6 @@ namespace GojoSatoruMod.Dagon.Components
     {
         Recall,
         Ride,
-        Burst
+        ApexBurst
     }
 }

@@ -141,8 +141,8 @@ namespace GojoSatoruMod.Dagon.Components
             // a new one.
             fish.spine = fish.Spine;
             fish.body = worn ?? DagonFishBody.Create(
-                hunter ? DagonFishBody.Kind.HunterVolley
-                    : DagonFishBody.Kind.Volley,
+                hunter ? DagonFishBody.Kind.Hunter
+                    : DagonFishBody.Kind.Piranha,
                 "DagonSwarmFishBody", fish.length);
             // A worn fish keeps its own growth; a new one starts full.
             fish.growth = worn != null ? Mathf.Clamp01(worn.Grow) : 1f;
@@ -381,8 +381,8 @@ namespace GojoSatoruMod.Dagon.Components
             float twitch = Mathf.Sin(age * 10f * 2f + wigglePhase);
             body.Grow = growth;
             body.Redraw(spine, direction,
-                waveAmplitude: 16f + 5f * twitch,
-                waveFrequency: 24f + 7f * twitch);
+                16f + 5f * twitch,
+                24f + 7f * twitch);
         }
 
         // The swim's spine: the nose at the ride's line, the tail

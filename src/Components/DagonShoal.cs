@@ -293,7 +293,7 @@ namespace GojoSatoruMod.Dagon.Components
         {
             var hunter = IsHunter(serial);
             var one = Make(serial, hunter, hunter ? 0.9f : 0.75f,
-                hunter ? DagonFishBody.Kind.Shark : DagonFishBody.Kind.Litopterus,
+                hunter ? DagonFishBody.Kind.Shark : DagonFishBody.Kind.Piranha,
                 "DagonShoalFish");
 
             int at = fish.Count;
