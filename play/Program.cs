@@ -36,6 +36,8 @@ namespace Play
             }
             player = Stage.SpawnPlayer(dagon.Survivor, Vector3.zero, Vector3.forward);
             bodies["dagon"] = player;
+            // The body's first frame passes before the player can act, as in the game.
+            Engine.Frame();
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -84,8 +86,12 @@ namespace Play
                     Key(w[1], false);
                     break;
                 case "hold":
+                    Key(Word(w, 1), true);
+                    break;
                 case "release":
-                    Key(Word(w, 1), w[0] == "hold");
+                    // Up for one step, so a press right after it is a fresh press.
+                    Key(Word(w, 1), false);
+                    Engine.Frame();
                     break;
                 case "wait":
                     Engine.Step(Number(w, 1));

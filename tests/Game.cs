@@ -32,7 +32,9 @@ namespace Dagon.Tests
             Load();
             Stage.Open();
             JujutsuInput.IsBlocked = false;
-            return Stage.SpawnPlayer(JujutsuCharacters.Find("Dagon").Survivor, Vector3.zero, Vector3.forward);
+            CharacterBody dagon = Stage.SpawnPlayer(JujutsuCharacters.Find("Dagon").Survivor, Vector3.zero, Vector3.forward);
+            Engine.Frame();
+            return dagon;
         }
 
         internal static CharacterBody Enemy(string name, float x, float z, float health = 1000f) =>

@@ -246,20 +246,22 @@ namespace RoR2
         public bool useGravity = true;
         public float mass = 100f;
         public bool isGrounded { get; private set; }
+        private bool mustUnground;
         public KinematicCharacterController.KinematicCharacterMotor Motor => GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
 
         public void ApplyForce(Vector3 force)
         {
             velocity += force / mass;
-            if (force.y > 0f) isGrounded = false;
+            if (force.y > 0f) mustUnground = true;
         }
 
-        /// <summary>Stand-in only: leaves the ground, as a launch does.</summary>
-        public void Unground() => isGrounded = false;
+        /// <summary>Leaves the ground at the motor's next step, as a jump or a launch does.</summary>
+        public void Unground() => mustUnground = true;
 
         private void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
+            if (mustUnground) isGrounded = mustUnground = false;
             CharacterBody body = GetComponent<CharacterBody>();
             float speed = body ? body.moveSpeed : 7f;
             float accel = body ? body.acceleration : 80f;
