@@ -33,12 +33,18 @@ namespace Dagon.Tests
             Stage.Open();
             JujutsuInput.IsBlocked = false;
             CharacterBody dagon = Stage.SpawnPlayer(JujutsuCharacters.Find("Dagon").Survivor, Vector3.zero, Vector3.forward);
+            // No crits, so damage checks are exact.
+            dagon.baseCrit = 0f;
+            dagon.RecalculateStats();
             Engine.Frame();
             return dagon;
         }
 
         internal static CharacterBody Enemy(string name, float x, float z, float health = 1000f) =>
             Stage.SpawnMonster(name, new Vector3(x, 0f, z), TeamIndex.Monster, health);
+
+        internal static CharacterBody Ally(string name, float x, float z, float health = 1000f) =>
+            Stage.SpawnMonster(name, new Vector3(x, 0f, z), TeamIndex.Player, health);
 
         internal static void Aim(CharacterBody body, Vector3 point) =>
             body.inputBank.aimDirection = point - body.inputBank.aimOrigin;
