@@ -1,9 +1,21 @@
 // Stand-in for the game's hook layer: each hooked method runs its hooks around the original, the
 // newest hook outermost.
+using System;
 using System.Collections.Generic;
 
 namespace On.RoR2
 {
+    internal static class Chain
+    {
+        /// <summary>The original wrapped by each hook in turn, so the newest hook runs outermost.</summary>
+        internal static TOrig Wrap<TOrig, THook>(TOrig original, List<THook> hooks, Func<THook, TOrig, TOrig> bind)
+        {
+            TOrig call = original;
+            foreach (THook hook in hooks.ToArray()) call = bind(hook, call);
+            return call;
+        }
+    }
+
     public static class CharacterBody
     {
         public delegate void orig_RecalculateStats(global::RoR2.CharacterBody self);
@@ -26,27 +38,13 @@ namespace On.RoR2
             remove => firstStack.Remove(value);
         }
 
-        internal static void CallRecalculateStats(global::RoR2.CharacterBody self)
-        {
-            orig_RecalculateStats call = body => body.RecalculateStatsCore();
-            foreach (hook_RecalculateStats hook in recalculate.ToArray())
-            {
-                orig_RecalculateStats inner = call;
-                call = body => hook(inner, body);
-            }
-            call(self);
-        }
+        internal static void CallRecalculateStats(global::RoR2.CharacterBody self) =>
+            Chain.Wrap<orig_RecalculateStats, hook_RecalculateStats>(body => body.RecalculateStatsCore(), recalculate,
+                (hook, inner) => body => hook(inner, body))(self);
 
-        internal static void CallOnBuffFirstStackGained(global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef)
-        {
-            orig_OnBuffFirstStackGained call = (body, buff) => { };
-            foreach (hook_OnBuffFirstStackGained hook in firstStack.ToArray())
-            {
-                orig_OnBuffFirstStackGained inner = call;
-                call = (body, buff) => hook(inner, body, buff);
-            }
-            call(self, buffDef);
-        }
+        internal static void CallOnBuffFirstStackGained(global::RoR2.CharacterBody self, global::RoR2.BuffDef buffDef) =>
+            Chain.Wrap<orig_OnBuffFirstStackGained, hook_OnBuffFirstStackGained>((body, buff) => { }, firstStack,
+                (hook, inner) => (body, buff) => hook(inner, body, buff))(self, buffDef);
     }
 
     public static class HealthComponent
@@ -62,16 +60,9 @@ namespace On.RoR2
             remove => takeDamage.Remove(value);
         }
 
-        internal static void CallTakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo)
-        {
-            orig_TakeDamage call = (health, info) => health.TakeDamageCore(info);
-            foreach (hook_TakeDamage hook in takeDamage.ToArray())
-            {
-                orig_TakeDamage inner = call;
-                call = (health, info) => hook(inner, health, info);
-            }
-            call(self, damageInfo);
-        }
+        internal static void CallTakeDamage(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo) =>
+            Chain.Wrap<orig_TakeDamage, hook_TakeDamage>((health, info) => health.TakeDamageCore(info), takeDamage,
+                (hook, inner) => (health, info) => hook(inner, health, info))(self, damageInfo);
     }
 
     public static class SkillLocator
@@ -87,15 +78,8 @@ namespace On.RoR2
             remove => ammoPack.Remove(value);
         }
 
-        internal static void CallApplyAmmoPack(global::RoR2.SkillLocator self)
-        {
-            orig_ApplyAmmoPack call = locator => locator.ApplyAmmoPackCore();
-            foreach (hook_ApplyAmmoPack hook in ammoPack.ToArray())
-            {
-                orig_ApplyAmmoPack inner = call;
-                call = locator => hook(inner, locator);
-            }
-            call(self);
-        }
+        internal static void CallApplyAmmoPack(global::RoR2.SkillLocator self) =>
+            Chain.Wrap<orig_ApplyAmmoPack, hook_ApplyAmmoPack>(locator => locator.ApplyAmmoPackCore(), ammoPack,
+                (hook, inner) => locator => hook(inner, locator))(self);
     }
 }
