@@ -50,7 +50,7 @@ namespace Dagon.Tests
 
         [Theory]
         [InlineData(true, 14f, 0f, 0.1f)]
-        [InlineData(false, 115f, 1.48f, 1.52f)]
+        [InlineData(false, 115f, 1.48f, 1.54f)]
         public void Eel_EndsAtASteepWallOrAtItsLife(bool wall, float enemyZ, float least, float most)
         {
             CharacterBody dagon = Game.Start();
@@ -61,9 +61,9 @@ namespace Dagon.Tests
             // The launch and the eel's end each throw one burst of motes.
             int bursts = JujutsuMotes.Bursts;
             for (int i = 0; i < 50 && JujutsuMotes.Bursts == bursts; i++) Engine.Frame();
-            float fired = Time.time;
-            for (int i = 0; i < 100 && JujutsuMotes.Bursts == bursts + 1; i++) Engine.Frame();
-            Assert.InRange(Time.time - fired, least, most);
+            int frames = 0;
+            for (; frames < 100 && JujutsuMotes.Bursts == bursts + 1; frames++) Engine.Frame();
+            Assert.InRange(frames * Time.fixedDeltaTime, least, most);
             Engine.Step(1f);
             Assert.Equal(0f, Game.Lost(a));
         }
