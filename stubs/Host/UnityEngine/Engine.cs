@@ -50,7 +50,7 @@ namespace UnityEngine
             Errors.Clear();
         }
 
-        private static IEnumerable<GameObject> Roots() =>
+        internal static IEnumerable<GameObject> Roots() =>
             behaviours.Select(b => b.transform.root.gameObject).Concat(Physics.Owners()).Distinct().ToArray();
 
         private static IEnumerable<MonoBehaviour> Live() =>

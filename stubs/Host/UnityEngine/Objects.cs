@@ -52,6 +52,11 @@ namespace UnityEngine
 
         public static void Destroy(Object target) => Engine.QueueDestroy(target);
 
+        // The active objects of the world with a component of that type; the world is what the loop
+        // knows, as for Engine.Reset.
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            Engine.Roots().SelectMany(root => root.GetComponentsInChildren<T>()).Distinct().ToArray();
+
         public static void DontDestroyOnLoad(Object target)
         {
         }
