@@ -176,7 +176,7 @@ namespace UnityEngine
 
         private static void Advance(Coroutine routine)
         {
-            if (!routine.Owner || !routine.Owner.isActiveAndEnabled && routine.Owner.destroyed)
+            if (!routine.Owner)
             {
                 routines.Remove(routine);
                 return;

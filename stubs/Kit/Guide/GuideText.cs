@@ -1,5 +1,4 @@
 // Stand-in for the parent plug-in's guide text helpers: number wording and resolving {Key} and {Skill:TOKEN} names.
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace GojoSatoruMod.Guide
@@ -10,10 +9,7 @@ namespace GojoSatoruMod.Guide
         private static readonly Regex Name = new Regex(@"\{([^{}]+)\}");
 
         /// <summary>A figure as card text: no trailing zeros, and the same in every culture.</summary>
-        public static string Number(float value)
-        {
-            return value.ToString("0.##", CultureInfo.InvariantCulture);
-        }
+        public static string Number(float value) => GojoSatoruMod.Content.StatText.Number(value);
 
         public static string Seconds(float value)
         {
