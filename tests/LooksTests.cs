@@ -22,7 +22,10 @@ namespace Dagon.Tests
                 .First(f => f.name == "DagonShoalFish" && Mean(f.sharedMesh.vertices).z > 5f);
             var skin = (Texture2D)fish.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_MainTex");
             Assert.Equal(192, skin.width);
-            Assert.True(skin.GetPixels32().Distinct().Count() > 1000);
+            Color32[] pixels = skin.GetPixels32();
+            Assert.True(pixels.Distinct().Count() > 1000);
+            // Mid-body, the belly (v 0.22) is paler than the dorsal midline (v 0).
+            Assert.True(Sum(pixels[42 * 192 + 96]) > Sum(pixels[96]) + 200);
             Vector3 before = Mean(fish.sharedMesh.vertices);
             Engine.Frame();
             Vector3 step = Mean(fish.sharedMesh.vertices) - before;
@@ -113,6 +116,8 @@ namespace Dagon.Tests
         }
 
         private static Vector3 Mean(Vector3[] points) => points.Aggregate(Vector3.zero, (sum, p) => sum + p) / points.Length;
+
+        private static int Sum(Color32 c) => c.r + c.g + c.b;
 
         private static float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
 

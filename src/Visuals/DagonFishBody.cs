@@ -252,7 +252,7 @@ internal sealed class DagonFishBody
 			// The bulb's x holds its s along the spine, y its along offset and z its lift, as
 			// stored by Lure.
 			int station = NearestStation(bulb.x);
-			lure.position = framePos[station] + frameFwd[station] * (bulb.y * size) + frameLift[station] * (bulb.z * size);
+			lure.position = framePos[station] + frameFwd[station] * (bulb.y * size) + frameLift[station] * (bulb.z * size * Swell);
 			// The flare is resized on every draw so it follows Grow. LureFlare is a fraction of
 			// body size.
 			lure.localScale = Vector3.one * (LureFlare * size);

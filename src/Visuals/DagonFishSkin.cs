@@ -162,12 +162,12 @@ namespace GojoSatoruMod.Dagon.Visuals {
     private static Color32 Body(float u, float th, bool serpentStyle, Palette palette) {
       //th maps onto a circle: 0 and 1 are the dorsal (and tail) midline.
       var side = 1f - Mathf.Abs(th - 0.5f) * 2f; //1 at th 0.5, 0 on the dorsal midline
-      // Above side 0.62 the colour runs from flank toward back, saturating at side 0.92; below it,
-      // belly blends up into flank. Both halves meet at Flank when side is 0.62, so there is no
+      // Above side 0.62 the colour runs from flank toward belly, saturating at side 0.92; below it,
+      // back blends down into flank. Both halves meet at Flank when side is 0.62, so there is no
       // visible step.
       var colour = side > 0.62f
-        ? Color.Lerp(palette.Flank, palette.Back, (Mathf.Clamp(side, 0.62f, 0.92f) - 0.62f) / 0.30f)
-        : Color.Lerp(palette.Belly, palette.Flank, side / 0.62f);
+        ? Color.Lerp(palette.Flank, palette.Belly, (Mathf.Clamp(side, 0.62f, 0.92f) - 0.62f) / 0.30f)
+        : Color.Lerp(palette.Back, palette.Flank, side / 0.62f);
       //Two low-frequency value layers of mottling.
       var mottle = (Value(u * 8f, th * 8f, 7) * 0.6f + Value(u * 19f, th * 19f, 23) * 0.4f - 0.5f)
         * (serpentStyle ? 0.30f : 0.20f) * Mathf.Clamp01((side - 0.4f) / 0.4f);
@@ -250,7 +250,7 @@ namespace GojoSatoruMod.Dagon.Visuals {
     }
 
     //The lower jaw seen from outside: hull blending into a lip, with a dark
-    //gum line at u 0.55 and dark teeth beyond u 0.94.
+    //gum line at u 0.55 and pale teeth beyond u 0.94.
     private static Color32 Jaw(float u, float v, Palette palette) {
       var hull = v < JawMid
         ? palette.Back * 0.90f + palette.Flank * 0.35f
@@ -260,8 +260,9 @@ namespace GojoSatoruMod.Dagon.Visuals {
       hull.a = 1f;
       var lipT = Mathf.Clamp01((u - 0.55f) / 0.30f);
       var colour = Color.Lerp(hull, palette.Lip, lipT);
-      // Dark override is a mix, not a replacement, so some hull or lip colour still shows through.
-      if (Mathf.Abs(u - 0.55f) < 0.022f || u > 0.94f) colour = Ink * 0.6f + colour * 0.2f; //gum line, teeth
+      // Each override is a mix, not a replacement, so some hull or lip colour still shows through.
+      if (Mathf.Abs(u - 0.55f) < 0.022f) colour = Ink * 0.6f + colour * 0.2f; //gum line
+      if (u > 0.94f) colour = Ivory * 0.8f + colour * 0.2f; //teeth
       var strip = Mathf.Sin(v * Mathf.PI * 2f * 60f) * 0.5f + 0.5f;
       colour *= 1f - 0.14f * strip * lipT; //faint ridges
       return ToColor32(colour, 1f);
