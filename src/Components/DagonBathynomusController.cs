@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 
 namespace GojoSatoruMod.Dagon.Components
 {
-    // why: the special's channel. Two isopods rise either side of the caught
+    // The special's channel. Two isopods rise either side of the caught
     // enemy, bite it on a timer and burst when the hold ends; a victim that dies
     // mid-hold makes the pair leap to the nearest enemy in reach.
     internal sealed class DagonBathynomusController : MonoBehaviour
@@ -24,16 +24,16 @@ namespace GojoSatoruMod.Dagon.Components
 
         internal const float BodyLength = 32f;
         internal const float HoldSeconds = 5f;
-        // why: twice a second, each a real hit proccing Soaked; the crush
+        // Twice a second, each a real hit proccing Soaked; the crush
         // scales with bites swallowed.
         internal const float BiteInterval = 0.5f;
-        // why: attackSpeed shortens the bite cadence only down to this floor.
+        // AttackSpeed shortens the bite cadence only down to this floor.
         internal const float MinBiteInterval = 0.25f;
         internal const float BiteCoefficient = 2f;
         internal const float BurstBaseCoefficient = 5f;
         internal const float BurstPerBiteCoefficient = 1f;
         internal const float BurstRadius = 12f;
-        // why: the next target is re-chosen at the moment of leaping, not
+        // The next target is re-chosen at the moment of leaping, not
         // promised when the mouth first closed.
         internal const float LeapRange = 25f;
         /// <summary>
@@ -72,7 +72,7 @@ namespace GojoSatoruMod.Dagon.Components
         private static bool walledVictimLogged;
         private static readonly Dictionary<GameObject, DagonBathynomusController> live
             = new Dictionary<GameObject, DagonBathynomusController>();
-        // why: pick exclusion nothing ever populates.
+        // Pick exclusion nothing ever populates.
         private static readonly HashSet<HealthComponent> nothingExcluded = new HashSet<HealthComponent>();
 
         private GameObject attacker;
@@ -134,7 +134,7 @@ namespace GojoSatoruMod.Dagon.Components
                 live[attacker] = controller;
             }
 
-            // why: a client that heard of the ride before its own launch arrived
+            // A client that heard of the ride before its own launch arrived
             // adopts the host's victim.
             CharacterBody resolvedVictim = victim;
             // The pending slot is single, so it only covers the most recent message; it is cleared
@@ -143,7 +143,7 @@ namespace GojoSatoruMod.Dagon.Components
                 && Time.time - pendingAt < PendingRideSeconds && Alive(pendingVictim)) resolvedVictim = pendingVictim;
             pendingOwner = null;
             pendingVictim = null;
-            // why: a dead victim or one across a domain wall from the caster is
+            // A dead victim or one across a domain wall from the caster is
             // swapped for the nearest enemy on the caster's side.
             if (NetworkServer.active)
             {
@@ -173,7 +173,7 @@ namespace GojoSatoruMod.Dagon.Components
             return true;
         }
 
-        // why: one channel per attacker.
+        // One channel per attacker.
         private static DagonBathynomusController Find(GameObject owner)
         {
             if (owner == null) return null;
@@ -195,7 +195,7 @@ namespace GojoSatoruMod.Dagon.Components
             if ((bool)controller) controller.Burst(controller.Centre());
         }
 
-        // why: the host's ride message; if the channel has not started here yet
+        // The host's ride message; if the channel has not started here yet
         // it is remembered briefly for Launch to pick up.
         internal static void AdoptRideFor(GameObject owner, byte throwId, CharacterBody victim, int fed)
         {
@@ -242,7 +242,7 @@ namespace GojoSatoruMod.Dagon.Components
 
         private void Hold(float dt)
         {
-            // why: the victim died mid-hold: let go and leap to the next one.
+            // The victim died mid-hold: let go and leap to the next one.
             if (bound && !Alive(victim)) { LetGo(); Leap(); return; }
             if (emergeAge < EmergeSeconds)
             {
@@ -276,7 +276,7 @@ namespace GojoSatoruMod.Dagon.Components
             if (heldSeconds >= HoldSeconds) EndHere(Centre());
         }
 
-        // why: the lens follows the victim, so the pair never rises at a stale anchor.
+        // The lens follows the victim, so the pair never rises at a stale anchor.
         private void Track()
         {
             Vector3 at = Centre();
@@ -320,7 +320,7 @@ namespace GojoSatoruMod.Dagon.Components
             }
         }
 
-        // why: the two bodies rise square to the line from the caster to the victim.
+        // The two bodies rise square to the line from the caster to the victim.
         private void Face()
         {
             Vector3 from = attackerBody ? attackerBody.corePosition : attacker ? attacker.transform.position : Centre();
@@ -346,7 +346,7 @@ namespace GojoSatoruMod.Dagon.Components
             JujutsuSfxAssets.PlayHeavyWhoosh(Centre(), 0.82f);
         }
 
-        // why: the host's count of bites wins; the hold clock is rebased onto it.
+        // The host's count of bites wins; the hold clock is rebased onto it.
         private void AdoptRide(CharacterBody caught, int fedSoFar)
         {
             if (finished || !Alive(caught)) return;
@@ -405,7 +405,7 @@ namespace GojoSatoruMod.Dagon.Components
             Settle(next);
         }
 
-        // why: the server bursts at once; a client waits for the host's burst.
+        // The server bursts at once; a client waits for the host's burst.
         private void EndHere(Vector3 at)
         {
             // A client that reaches its end waits up to 1.5s for the host's burst before it bursts
@@ -431,7 +431,7 @@ namespace GojoSatoruMod.Dagon.Components
             if (finished) return;
             finished = true;
             LetGo();
-            // why: read before Forget clears them.
+            // Read before Forget clears them.
             GameObject doneBy = ownerKey;
             byte doneId = throwId;
             Forget();
@@ -505,7 +505,7 @@ namespace GojoSatoruMod.Dagon.Components
             }
         }
 
-        // why: how far out from the victim each body rises; a bite pulls them
+        // How far out from the victim each body rises; a bite pulls them
         // in briefly.
         private float Clearance()
         {
@@ -534,7 +534,7 @@ namespace GojoSatoruMod.Dagon.Components
 
         private int CrushBites() => Mathf.Min(fed, MaxBites);
 
-        // why: the coming crush prints on the isopods: they swell 45% by the
+        // The coming crush prints on the isopods: they swell 45% by the
         // bites that count.
         private void Swell()
         {
@@ -561,7 +561,7 @@ namespace GojoSatoruMod.Dagon.Components
 
         private Vector3 SpineRight(float t) => Spine(t, -1f);
 
-        // why: each body arches up from the victim's core and out to the ground,
+        // Each body arches up from the victim's core and out to the ground,
         // sunk below the floor until the emergence eases it up.
         private Vector3 Spine(float t, float side)
         {

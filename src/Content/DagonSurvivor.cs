@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace GojoSatoruMod.Dagon.Content
 {
-    // why: the survivor body, assembled from the shared Jujutsu kit, plus the
+    // The survivor body, assembled from the shared Jujutsu kit, plus the
     // components and side skills it carries.
     internal static class DagonSurvivor
     {
@@ -40,7 +40,7 @@ namespace GojoSatoruMod.Dagon.Content
                         Name = "DagonDeathSwarm", TokenSuffix = "PRIMARY",
                         State = typeof(States.DagonSwarmState), Icon = DagonAssets.SwarmIcon,
                         Cooldown = Costs.SwarmCooldown, MaxStock = 12,
-                        // why: stock is the whole meter, so the 0s cooldown is hidden.
+                        // Stock is the whole meter, so the 0s cooldown is hidden.
                         MakeSkillDef = () =>
                         {
                             Components.DagonSwarmSkillDef skill = ScriptableObject.CreateInstance<Components.DagonSwarmSkillDef>();

@@ -40,7 +40,7 @@ namespace GojoSatoruMod.Dagon.States
 
         /// <summary>
         /// Only a cast that actually shields keeps its charge; one that exits before the
-        /// shield goes up is refunded ("if not cast, refund").
+        /// shield goes up is refunded.
         /// </summary>
         public override void OnExit()
         {
