@@ -27,7 +27,7 @@ namespace GojoSatoruMod.Dagon.Components
         // Twice a second, each a real hit proccing Soaked; the crush
         // scales with bites swallowed.
         internal const float BiteInterval = 0.5f;
-        // AttackSpeed shortens the bite cadence only down to this floor.
+        // attackSpeed shortens the bite cadence only down to this floor.
         internal const float MinBiteInterval = 0.25f;
         internal const float BiteCoefficient = 2f;
         internal const float BurstBaseCoefficient = 5f;
