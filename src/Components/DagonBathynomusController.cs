@@ -112,7 +112,7 @@ namespace GojoSatoruMod.Dagon.Components
             // Any channel this attacker still has running bursts before the new one starts,
             // keeping one per attacker.
             DagonBathynomusController existing = Find(attacker);
-            if ((bool)existing) existing.Burst(existing.Centre());
+            if (existing) existing.Burst(existing.Centre());
             GameObject host = new GameObject("DagonBathynomus");
             host.transform.position = point;
             DagonBathynomusController controller = host.AddComponent<DagonBathynomusController>();
@@ -126,7 +126,7 @@ namespace GojoSatoruMod.Dagon.Components
             controller.rightSpine = controller.SpineRight;
             controller.left = DagonFishBody.Create(DagonFishBody.Kind.Isopod, "DagonBathynomusLeft", BodyLength);
             controller.right = DagonFishBody.Create(DagonFishBody.Kind.Isopod, "DagonBathynomusRight", BodyLength);
-            if ((bool)attacker)
+            if (attacker)
             {
                 controller.ownerKey = attacker;
                 // The newest channel replaces the map entry; Forget removes it only if it still
@@ -192,7 +192,7 @@ namespace GojoSatoruMod.Dagon.Components
         internal static void RecallFor(GameObject owner, byte throwId)
         {
             DagonBathynomusController controller = Find(owner, throwId);
-            if ((bool)controller) controller.Burst(controller.Centre());
+            if (controller) controller.Burst(controller.Centre());
         }
 
         // The host's ride message; if the channel has not started here yet
@@ -200,7 +200,7 @@ namespace GojoSatoruMod.Dagon.Components
         internal static void AdoptRideFor(GameObject owner, byte throwId, CharacterBody victim, int fed)
         {
             DagonBathynomusController controller = Find(owner, throwId);
-            if ((bool)controller)
+            if (controller)
             {
                 controller.AdoptRide(victim, fed);
                 return;
@@ -444,7 +444,7 @@ namespace GojoSatoruMod.Dagon.Components
             float damage = damageStat * (BurstBaseCoefficient + BurstPerBiteCoefficient * crushBites);
             // The sphere needs a living attacker to deal damage; the soak and effects still play
             // without one.
-            if ((bool)attacker)
+            if (attacker)
             {
                 JujutsuDamageUtility.FireSphere(attacker, team, at, BurstRadius, damage, 2600f, 1200f,
                     RollCrit(), 1f, DamageTypeCombo.GenericSpecial,
@@ -454,7 +454,7 @@ namespace GojoSatoruMod.Dagon.Components
             JujutsuImpact.Strike(at, Vector3.up, DagonFishSkin.IsopodGlow, BurstRadius * 0.6f, 1f);
             JujutsuMotes.Burst(at, Vector3.up, DagonFishSkin.IsopodGlow, 6f, JujutsuMoteKind.Black, 24);
             JujutsuSfxAssets.PlayMeleeHeavy(at);
-            if (NetworkServer.active) Plugin.Log.LogInfo($"bathynomus: crush id={doneId} " + $"fed={fed}/{MaxChews} " + (victim ? $"victim={victim.GetDisplayName()}" : "victim=none")
+            if (NetworkServer.active) Plugin.Log.LogInfo($"bathynomus: crush id={doneId} fed={fed}/{MaxChews} " + (victim ? $"victim={victim.GetDisplayName()}" : "victim=none")
                 + $" damage={damage:0} radius={BurstRadius:0.#}m "
                 + $"coef={BurstBaseCoefficient + BurstPerBiteCoefficient * crushBites:0.00}"
                 + $" base={damageStat:0.#}"

@@ -56,8 +56,7 @@ namespace GojoSatoruMod.Dagon.Components
             On.RoR2.HealthComponent.TakeDamage += Pop;
             Plugin.Log.LogInfo("bubble: armed armour=" + Armour.ToString("0") + " speed=+"
                 + (SpeedBonus * 100f).ToString("0") + "%"
-                + " radius=" + Radius.ToString("0") + "m until=hit",
-                "C:\\Users\\user\\Documents\\risk of rain 2\\src\\Dagon\\Components\\DagonBubble.cs");
+                + " radius=" + Radius.ToString("0") + "m until=hit");
         }
 
         internal static void Shield(CharacterBody caster)
@@ -90,8 +89,7 @@ namespace GojoSatoruMod.Dagon.Components
                 wrapped++;
             }
             Plugin.Log.LogInfo("bubble: wrapped count=" + wrapped + " radius=" + Radius.ToString("0") + "m "
-                + "caster=" + caster.GetDisplayName(),
-                "C:\\Users\\user\\Documents\\risk of rain 2\\src\\Dagon\\Components\\DagonBubble.cs");
+                + "caster=" + caster.GetDisplayName());
         }
 
         private static void Harden(On.RoR2.CharacterBody.orig_RecalculateStats original, CharacterBody self)
@@ -137,8 +135,7 @@ namespace GojoSatoruMod.Dagon.Components
                     weatherLogged = true;
                     Plugin.Log.LogInfo("bubble: weather kept " + wearer.GetDisplayName()
                         + " attacker=" + (damageInfo.attacker ? damageInfo.attacker.name : "none")
-                        + " " + "dot=" + damageInfo.dotIndex,
-                        "C:\\Users\\user\\Documents\\risk of rain 2\\src\\Dagon\\Components\\DagonBubble.cs");
+                        + " dot=" + damageInfo.dotIndex);
                 }
                 return;
             }
@@ -191,8 +188,7 @@ namespace GojoSatoruMod.Dagon.Components
                 orphanLogged = true;
                 Plugin.Log.LogInfo("bubble: a shot whose owner died popped " + wearer.GetDisplayName() + " "
                     + "inflictor=" + damageInfo.inflictor.name
-                    + " team=" + shooterTeam,
-                    "C:\\Users\\user\\Documents\\risk of rain 2\\src\\Dagon\\Components\\DagonBubble.cs");
+                    + " team=" + shooterTeam);
             }
             return true;
         }
@@ -237,8 +233,7 @@ namespace GojoSatoruMod.Dagon.Components
             {
                 critLogged = true;
                 Plugin.Log.LogInfo("bubble: pop rolls crit roller=" + roller.GetDisplayName()
-                    + " chance=" + roller.crit.ToString("0") + "% crit=" + crit,
-                    "C:\\Users\\user\\Documents\\risk of rain 2\\src\\Dagon\\Components\\DagonBubble.cs");
+                    + " chance=" + roller.crit.ToString("0") + "% crit=" + crit);
             }
             JujutsuDamageUtility.FireSphere(inflictor, team, heart, SplashRadius, damage,
                 SplashRadialForce, SplashUpwardForce, crit,

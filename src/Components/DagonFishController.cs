@@ -17,9 +17,6 @@ namespace GojoSatoruMod.Dagon.Components
     // the first body along its path and stops at domain walls.
     internal sealed class DagonFishController : MonoBehaviour
     {
-        public DagonFishController()
-        {
-        }
         internal const float Speed = 80f;
         internal const float HunterSpeed = 65f;
 

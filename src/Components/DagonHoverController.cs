@@ -21,10 +21,6 @@ namespace GojoSatoruMod.Dagon.Components
         private const float RemoteHoverSpeed = 5f;
         private const float RemoteHoverDuration = 0.6f;
 
-        public DagonHoverController()
-        {
-        }
-
         private CharacterBody body;
         private CharacterMotor motor;
         private InputBankTest inputBank;

@@ -112,7 +112,7 @@ namespace GojoSatoruMod.Dagon.Components
             // throw; a held press with fewer than six and no grown fish plans an empty order.
             if (fish.Count >= VolleySize)
             {
-                order.Count = (byte)VolleySize;
+                order.Count = VolleySize;
             }
             else if (BigReady)
             {

@@ -118,7 +118,7 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data, string source = null) => Write("Info   ", data);
+        public void LogInfo(object data) => Write("Info   ", data);
         public void LogMessage(object data) => Write("Message", data);
         public void LogDebug(object data) => Write("Debug  ", data);
         public void LogWarning(object data) => Write("Warning", data);
