@@ -157,10 +157,9 @@ namespace GojoSatoruMod.Dagon.Components
             if (visual) Destroy(visual.gameObject);
             // Walls last the ceiling lifetime; the sustain is armed with the part beyond the paid
             // Duration.
-            float wallsLife = DomainSustain.CeilingLifetime(Duration, authority);
-            wallsLifetime = wallsLife;
-            sustain.Arm(wallsLife - Duration);
-            visual = RuntimeVisuals.CreateDomain(centre, Radius, wallsLife, DagonLanguage.Colour, ShellTint, 0);
+            wallsLifetime = DomainSustain.CeilingLifetime(Duration, authority);
+            sustain.Arm(wallsLifetime - Duration);
+            visual = RuntimeVisuals.CreateDomain(centre, Radius, wallsLifetime, DagonLanguage.Colour, ShellTint, 0);
             scale = 1f;
             // The lambdas read centre and CurrentRadius live, so the registry follows later growth
             // without being reopened.

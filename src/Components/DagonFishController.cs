@@ -329,8 +329,6 @@ namespace GojoSatoruMod.Dagon.Components
             else
             {
                 // The ripple belongs on the wall between here and the caster.
-                Vector3 ripple = here;
-                var room = keeps;
                 Vector3 roofAt = default;
                 DomainRegistry.Room roofRoom = null;
                 // The caster side is searched for the wall between this spot and the caster; if
@@ -339,11 +337,11 @@ namespace GojoSatoruMod.Dagon.Components
                     here, DomainBarrier.Point(attackerBody), WallMargin,
                     ref roofAt, ref roofRoom))
                 {
-                    SplashOnWall(here, ripple, room);
+                    SplashOnWall(here, here, keeps);
                 }
                 else
                 {
-                    SplashOnWall(here, roofAt, roofRoom ?? room);
+                    SplashOnWall(here, roofAt, roofRoom ?? keeps);
                 }
             }
         }

@@ -309,8 +309,7 @@ namespace GojoSatoruMod.Dagon.Components
 
         private void Arrive()
         {
-            var origin = Head;
-            Insert(nextSerial, origin);
+            Insert(nextSerial, Head);
             nextSerial++;
         }
 
@@ -483,9 +482,8 @@ namespace GojoSatoruMod.Dagon.Components
             if (Physics.Linecast(anchor, point, out var hit, LayerIndex.world.mask,
                 QueryTriggerInteraction.Ignore))
             {
-                var offsetVector = point - anchor;
                 // Steps 0.4 back from the hit point so the fish does not sit inside the wall.
-                point = hit.point - offsetVector.normalized * 0.4f;
+                point = hit.point - (point - anchor).normalized * 0.4f;
             }
 
             return point;
