@@ -6,8 +6,6 @@ using GojoSatoruMod.States;
 using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.Visuals;
 using RoR2;
-using RoR2.Networking;
-using RoR2.Orbs;
 using UnityEngine;
 using UnityEngine.Networking;
 

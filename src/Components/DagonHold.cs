@@ -1,7 +1,6 @@
 using EntityStates;
 using GojoSatoruMod.Components;
 using RoR2;
-using RoR2.Orbs;
 using UnityEngine;
 using UnityEngine.Networking;
 
