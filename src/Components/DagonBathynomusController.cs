@@ -381,7 +381,7 @@ namespace GojoSatoruMod.Dagon.Components
                     damageStat * BiteCoefficient, Vector3.zero, RollCrit(), baseProc: BiteProc,
                     damageType: DamageTypeCombo.GenericSpecial,
                     damageColorIndex: DamageColorIndex.Default, muzzleColor: DagonFishSkin.IsopodGlow);
-                DagonSoaked.Apply(victim, 1.2f);
+                DagonSoaked.Apply(victim, DagonSoaked.HeldSeconds);
             }
             JujutsuMotes.Burst(Centre(), Vector3.up, DagonFishSkin.IsopodGlow, 1.4f, JujutsuMoteKind.Water, 6);
         }
@@ -450,7 +450,7 @@ namespace GojoSatoruMod.Dagon.Components
                     RollCrit(), 1f, DamageTypeCombo.GenericSpecial,
                     DagonFishSkin.IsopodGlow);
             }
-            DagonSoaked.SoakSphere(team, at, BurstRadius, 4f);
+            DagonSoaked.SoakSphere(team, at, BurstRadius, DagonSoaked.SplashSeconds);
             JujutsuImpact.Strike(at, Vector3.up, DagonFishSkin.IsopodGlow, BurstRadius * 0.6f, 1f);
             JujutsuMotes.Burst(at, Vector3.up, DagonFishSkin.IsopodGlow, 6f, JujutsuMoteKind.Black, 24);
             JujutsuSfxAssets.PlayMeleeHeavy(at);

@@ -241,7 +241,7 @@ namespace GojoSatoruMod.Dagon.Components
                 DagonLanguage.Colour, true);
             // What the spray struck also takes the hand's own sickness,
             // at the Soaked that drew it.
-            DagonSoaked.SoakSphere(team, heart, SplashRadius, 4f);
+            DagonSoaked.SoakSphere(team, heart, SplashRadius, DagonSoaked.SplashSeconds);
         }
 
         private static void Forget()

@@ -141,8 +141,8 @@ namespace GojoSatoruMod.Dagon.Components
             {
                 var health = bitten[i];
                 if (!health || !health.body || !health.alive) continue;
-                // A soaked foe takes damage times Life, so 1.5x.
-                var deal = DagonSoaked.Is(health.body) ? damage * Life : damage;
+                // A soaked foe takes the serpent's Soaked bonus, 1.5x.
+                var deal = DagonSoaked.Is(health.body) ? damage * DagonSoaked.SerpentBonus : damage;
                 GojoDamageUtility.ApplyDamage(attacker, health, deal, direction * 3000f, crit,
                     1f, DamageTypeCombo.GenericSpecial, DamageColorIndex.Default,
                     DagonFishSkin.SerpentGlow);

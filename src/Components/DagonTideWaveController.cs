@@ -227,7 +227,7 @@ namespace GojoSatoruMod.Dagon.Components
             }
             foreach (HealthComponent victim in victims)
                 if (victim && soaked.Add(victim))
-                    DagonSoaked.Apply(victim.body, 4f);
+                    DagonSoaked.Apply(victim.body, DagonSoaked.TideSeconds);
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace GojoSatoruMod.Dagon.Components
 
             float gain = report.damageDealt * HealShare;
             if (DagonSoaked.Is(report.victimBody))
-                gain *= 2f;
+                gain *= DagonSoaked.WombMultiplier;
             HealthComponent target = body.healthComponent;
             // Taken before healing, so that whatever the heal can't fill counts as overheal.
             float missing = Mathf.Max(0f, target.fullHealth - target.health);
