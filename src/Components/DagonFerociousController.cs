@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using GojoSatoruMod.Components;
+using GojoSatoruMod.Dagon.Content;
 using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.States;
 using GojoSatoruMod.Visuals;
@@ -116,13 +117,13 @@ namespace GojoSatoruMod.Dagon.Components
                 && !WalledFromCaster(encircled))
             {
                 // Inside a friendly domain the shark turns toward the nearest enemy in it
-                Steer(encircled.corePosition - position, 7f * step);
+                Steer(encircled.corePosition - position, (Speed / HuntTurnRadius) * step);
             }
             else if (DagonSoaked.TryFindPrey(team, position, direction, passed, out CharacterBody quarry)
                 && !WalledFromCaster(quarry))
             {
                 // Otherwise soaked prey is preferred
-                Steer(quarry.corePosition - position, 7f * step);
+                Steer(quarry.corePosition - position, (Speed / HuntTurnRadius) * step);
             }
             else if (target)
             {
@@ -135,7 +136,7 @@ namespace GojoSatoruMod.Dagon.Components
                     // Aim slightly above the target's core
                     Vector3 before = direction;
                     Steer(target.corePosition + Vector3.up * 0.2f - position,
-                        Mathf.Min(3.5f * step, (SeekBudgetDegrees - turnSpent) * Mathf.Deg2Rad));
+                        Mathf.Min((Speed / SeekTurnRadius) * step, (SeekBudgetDegrees - turnSpent) * Mathf.Deg2Rad));
                     // The budget is charged with the angle actually turned, which can be less than
                     // allowed.
                     turnSpent += Vector3.Angle(before, direction);
@@ -195,11 +196,11 @@ namespace GojoSatoruMod.Dagon.Components
             if (!attacker || !Util.HasEffectiveAuthority(attacker)) return;
             CursedEnergyController energy = attacker.GetComponent<CursedEnergyController>();
             if (!energy) return;
-            energy.RestoreFromMelee(7f);
+            energy.RestoreFromMelee(DagonSurvivor.Costs.SharkRestore);
             if (!restoreLogged)
             {
                 restoreLogged = true;
-                Plugin.Log.LogInfo("swarm: shark swam through a body, energy +" + 7f.ToString("0") + " base");
+                Plugin.Log.LogInfo("swarm: shark swam through a body, energy +" + DagonSurvivor.Costs.SharkRestore.ToString("0") + " base");
             }
         }
 
@@ -248,7 +249,7 @@ namespace GojoSatoruMod.Dagon.Components
             beat = age * 14f;
             float flick = Mathf.Sin(age * 13f);
             body.Grow = growth;
-            body.Redraw(spine, direction, HuntTurnRadius + 4f * flick,
+            body.Redraw(spine, direction, 10f + 4f * flick,
                 27f + 8f * flick);
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using EntityStates;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.States;
+using GojoSatoruMod.Dagon.Content;
 using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.Visuals;
 using RoR2;
@@ -221,7 +222,7 @@ namespace GojoSatoruMod.Dagon.Components
                 }
                 // One hit per fish, a sphere on the victim's core.
                 JujutsuDamageUtility.FireSphere(
-                    attacker, team, strike, BiteRadius,
+                    attacker, team, strike, BiteSphere,
                     damage, 0f, 0f, crit, ProcCoefficient,
                     DamageTypeCombo.GenericPrimary, null, false);
                 // The refund is claimed before the splash destroys this fish, so the volley's Paid
@@ -257,12 +258,12 @@ namespace GojoSatoruMod.Dagon.Components
             volley.Paid = true;
             var controller = attacker.GetComponent<CursedEnergyController>();
             if (!controller) return;
-            controller.RestoreFromMelee(3f);
+            controller.RestoreFromMelee(DagonSurvivor.Costs.VolleyRestore);
             if (!volleyLogged)
             {
                 volleyLogged = true;
                 Plugin.Log.LogInfo(string.Format(
-                    "swarm: volley bit a body, energy +{0:0} base", 3f));
+                    "swarm: volley bit a body, energy +{0:0} base", DagonSurvivor.Costs.VolleyRestore));
             }
         }
 

@@ -292,7 +292,7 @@ namespace GojoSatoruMod.Dagon.Components
         private void Insert(ushort serial, ushort origin)
         {
             var hunter = IsHunter(serial);
-            var one = Make(serial, hunter, hunter ? 0.9f : 0.75f,
+            var one = Make(serial, hunter, hunter ? DagonFishController.HunterBodyLength : DagonFishController.BodyLength,
                 hunter ? DagonFishBody.Kind.Shark : DagonFishBody.Kind.Piranha,
                 "DagonShoalFish");
 
@@ -414,7 +414,7 @@ namespace GojoSatoruMod.Dagon.Components
             if (big == null && bigGrowth > 0f)
             {
                 // Serial 0 only sets its sway phase; the grown fish is never put in the list.
-                big = Make(0, false, 2.4f, DagonFishBody.Kind.Shark, "DagonShoalFerocious");
+                big = Make(0, false, DagonFerociousController.BodyLength, DagonFishBody.Kind.Shark, "DagonShoalFerocious");
             }
         }
 

@@ -141,8 +141,8 @@ namespace GojoSatoruMod.Dagon.Content
             /// </summary>
             internal const float SwarmCooldown = 0f;
             /// <summary>
-            /// These two restore values sit beside the swarm cooldown and are not read in this
-            /// file.
+            /// The energy restored by a volley's first bite and by the shark's first body; the fish
+            /// read them.
             /// </summary>
             internal const float VolleyRestore = 3f;
             internal const float SharkRestore = 7f;
