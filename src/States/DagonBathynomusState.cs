@@ -54,7 +54,7 @@ namespace GojoSatoruMod.Dagon.States {
         Choose(aim);
       }
       JujutsuSfxAssets.PlayLightWhoosh(characterBody.corePosition, 0.9f);
-      TakeClip("Heave", 0f, FireAt, FireAt);
+      TakeClip(DagonClipWork.Heave, 0f, DagonClipWork.HeaveTop, FireAt);
     }
 
     void Choose(Ray aim) {
@@ -66,7 +66,7 @@ namespace GojoSatoruMod.Dagon.States {
         : aim.origin + aim.direction * OpenAirReach;
       // A body on the aim ray wins; only when there is none does the search fall back to the
       // nearest body around the crosshair point.
-      var target = DagonHunt.First(team, aim, HuntRange, GrabRadius, characterBody);
+      var target = DagonHunt.First(team, aim, HuntRange, HuntConeDegrees, characterBody);
       if (!target) target = DagonHunt.Nearest(team, crosshairEnd, Vector3.zero, GrabRadius, nothingExcluded, characterBody);
       // Invalid stands for no victim, and the throw still proceeds.
       victimId = target && target.networkIdentity ? target.networkIdentity.netId : NetworkInstanceId.Invalid;
@@ -142,7 +142,7 @@ namespace GojoSatoruMod.Dagon.States {
       var speed = DagonClipWork.SpeedFor(anchorSeconds, fromSeconds, fireSeconds);
       // The last hold is one physics step short of the fire time, kept between 0.035 and 0.12
       // seconds.
-      var holdLast = Mathf.Clamp(fireSeconds - Time.fixedDeltaTime, 0.035f, 0.12f);
+      var holdLast = Mathf.Clamp(fireSeconds - Time.fixedDeltaTime, DagonClipWork.SeamFloor, DagonClipWork.SeamCeiling);
       return heldClip = DagonClipWork.Loop(characterBody, clip, fromSeconds, speed, holdLast);
     }
 

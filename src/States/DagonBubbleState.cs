@@ -3,6 +3,7 @@ using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using GojoSatoruMod.Dagon.Components;
 using GojoSatoruMod.Dagon.Content;
+using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.Visuals;
 using RoR2;
 using UnityEngine;
@@ -20,7 +21,7 @@ namespace GojoSatoruMod.Dagon.States
         public override void OnEnter()
         {
             base.OnEnter();
-            TakeClip("Bubble", 0f, ApplyAt, ApplyAt);
+            TakeClip(DagonClipWork.Bubble, 0f, DagonClipWork.BubbleWide, ApplyAt);
         }
 
         public override void FixedUpdate()

@@ -75,7 +75,7 @@ namespace GojoSatoruMod.Dagon.States
             // Uses the caster's core at the moment the cast completes, not where it began.
             characterBody.GetComponent<DagonDomainField>()?.Activate(center, damageStat);
             DomainBarrierVisual.SpawnSeal(center, DagonLanguage.Colour,
-                24f, GojoTechniqueStyle.Dagon);
+                DagonDomainField.Radius, GojoTechniqueStyle.Dagon);
             JujutsuSfxAssets.PlayMeleeHeavy(center);
         }
 

@@ -3,6 +3,7 @@ using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using GojoSatoruMod.Dagon.Components;
 using GojoSatoruMod.Dagon.Content;
+using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.Visuals;
 using RoR2;
 using UnityEngine;
@@ -36,7 +37,7 @@ namespace GojoSatoruMod.Dagon.States
             }
             // Thrust whoosh, at the body.
             JujutsuSfxAssets.PlayLightWhoosh(characterBody.corePosition, 0.8f);
-            TakeClip("Thrust", 0f, FireAt, FireAt);
+            TakeClip(DagonClipWork.Thrust, 0f, DagonClipWork.ThrustOut, FireAt);
         }
 
         public override void OnSerialize(NetworkWriter writer)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using EntityStates;
 using GojoSatoruMod.Dagon.Components;
 using GojoSatoruMod.Dagon.Content;
+using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.Visuals;
 using RoR2;
 using UnityEngine;
@@ -65,7 +66,7 @@ namespace GojoSatoruMod.Dagon.States
                 var shoal = GetComponent<DagonShoal>();
                 // With no shoal component a default order of six is thrown from in front of the
                 // caster.
-                if (!shoal) order = new DagonShoal.Order { Count = 6 };
+                if (!shoal) order = new DagonShoal.Order { Count = DagonShoal.VolleySize };
                 else if (!shoal.TryCollect(out order))
                 {
                     // When nothing is waiting to be collected, plan a fresh order and collect it
@@ -79,10 +80,10 @@ namespace GojoSatoruMod.Dagon.States
 
             // Small orders alternate left and right swims by blocks of six on the head index:
             // heads 0 to 5 swim right, 6 to 11 left.
-            string swim = order.Big ? "SendBig" : (order.Head / 6 & 1) == 0 ? "SendR" : "SendL";
-            float recoil = order.Big ? 0.12f : 0.10f;
-            float discharge = order.Big ? 0.03f : Ripple;
-            TakeClip(swim, discharge, recoil, duration * FireShare);
+            string swim = order.Big ? DagonClipWork.SendBig : (order.Head / 6 & 1) == 0 ? DagonClipWork.SendR : DagonClipWork.SendL;
+            float anchor = order.Big ? DagonClipWork.SendBigPalms : DagonClipWork.SendPoint;
+            float from = order.Big ? DagonClipWork.SendBigFrom : DagonClipWork.SendFrom;
+            TakeClip(swim, from, anchor, duration * FireShare);
             if (isAuthority) DagonAssets.PlaySwarmCall(characterBody.corePosition);
         }
 
@@ -168,7 +169,7 @@ namespace GojoSatoruMod.Dagon.States
                     target = candidates.Count > 0 ? candidates[0] : null;
                 }
                 DagonFishController.Launch(gameObject, team, one.Position, wanted,
-                    (one.Hunter ? HunterLockRange + 5f : AimReach) * Pace[slot], damageStat * Coefficient,
+                    (one.Hunter ? DagonFishController.HunterSpeed : DagonFishController.Speed) * Pace[slot], damageStat * Coefficient,
                     RollCrit(), one.Hunter, target,
                     slot * 1.0472f, n * Ripple / attackSpeedStat, one.Body,
                     volley);
@@ -188,7 +189,7 @@ namespace GojoSatoruMod.Dagon.States
             // Ferocious fish deal seven times damage and lock onto the first enemy within 50 m
             // along the aim.
             DagonFerociousController.Launch(gameObject, team, one.Position, wanted,
-                damageStat * 7f, RollCrit(),
+                damageStat * DagonFerociousController.Coefficient, RollCrit(),
                 DagonHunt.First(team, aim, 50f, 6f, characterBody), one.Body);
         }
 

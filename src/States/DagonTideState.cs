@@ -3,6 +3,7 @@ using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using GojoSatoruMod.Dagon.Components;
 using GojoSatoruMod.Dagon.Content;
+using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.Visuals;
 using RoR2;
 using UnityEngine;
@@ -27,7 +28,7 @@ namespace GojoSatoruMod.Dagon.States
         {
             base.OnEnter();
             characterBody.SetAimTimer(1.1f);
-            TakeClip("Tide", 0f, FireAt, FireAt);
+            TakeClip(DagonClipWork.Tide, 0f, DagonClipWork.TidePlant, FireAt);
         }
 
         public override void FixedUpdate()
