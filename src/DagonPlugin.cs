@@ -19,7 +19,7 @@ namespace GojoSatoruMod.Dagon
     public sealed class DagonPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "dev.draralix.dagon";
-        public const string PluginVersion = "1.4.4";
+        public const string PluginVersion = GeneratedVersion.Value;
         public const string PluginName = "Dagon";
 
         /// <summary>

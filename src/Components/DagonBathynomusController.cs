@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
+using GojoSatoruMod.Dagon.States;
 using GojoSatoruMod.Dagon.Visuals;
 using GojoSatoruMod.States;
 using GojoSatoruMod.Visuals;
@@ -149,8 +150,10 @@ namespace GojoSatoruMod.Dagon.Components
             {
                 if (!Alive(resolvedVictim) || WalledFromCaster(controller.attackerBody, resolvedVictim))
                 {
-                    // Reach on launch is 15, narrower than the 25 allowed for a leap.
-                    resolvedVictim = DagonHunt.Nearest(team, point, Vector3.zero, 15f, nothingExcluded, controller.attackerBody);
+                    // Reach on launch is the cast's grab radius, 15, narrower than the 25 allowed for a
+                    // leap.
+                    resolvedVictim = DagonHunt.Nearest(team, point, Vector3.zero, DagonBathynomusState.GrabRadius,
+                        nothingExcluded, controller.attackerBody);
                     if (resolvedVictim)
                     {
                         // Bite count 0 is sent, because a new channel has fed nothing yet.

@@ -1,5 +1,6 @@
 using System;
 using GojoSatoruMod.Dagon.Components;
+using GojoSatoruMod.Dagon.States;
 using GojoSatoruMod.Guide;
 using UnityEngine;
 
@@ -27,12 +28,12 @@ namespace GojoSatoruMod.Dagon.Content
 
         internal static GuideBook Build()
         {
-            // The energy page is told that the primary restores 3 per hit and that hovering drains
-            // 2 per second. These figures only feed the guide's wording.
+            // The energy page is told what a volley restores and what hovering drains each second.
+            // These figures only feed the guide's wording.
             GuideEnergy energy = GuideEnergy.Of()
-                .Pay(Name(PrimaryName), 3f)
-                .SpendPerSecond("hanging in the air", 2f);
-            GuideDomain domain = GuideDomain.Of(10f);
+                .Pay(Name(PrimaryName), DagonSurvivor.Costs.VolleyRestore)
+                .SpendPerSecond("hanging in the air", DagonHoverController.HoverEnergyPerSecond);
+            GuideDomain domain = GuideDomain.Of(DagonDomainField.Duration);
 
             // Pages are added in reading order. The two moments at the end are not pages; they are
             // tips shown when their predicate turns true.
@@ -82,9 +83,7 @@ namespace GojoSatoruMod.Dagon.Content
 
         private static GuidePage Shoal()
         {
-            // The volley size of 6 is repeated in Shark and in the primary description; all three
-            // must change together.
-            string fish = GuideText.Number(6f);
+            string fish = GuideText.Number(DagonShoal.VolleySize);
 
             return GuidePage.Of("dagon.shoal", "Your fish",
                 GuideCard.Of("Your fish are your ammo")
@@ -95,8 +94,8 @@ namespace GojoSatoruMod.Dagon.Content
                     .Teaches(PrimaryName),
                 GuideCard.Of("Stop, and they come back")
                     .Say("They swim back a moment after your last throw. Every level adds a fish, "
-                        + GuideText.Number(12f) + " up to "
-                        + GuideText.Number(24f) + ", and hurries them back.")
+                        + GuideText.Number(DagonShoal.BaseCapacity) + " up to "
+                        + GuideText.Number(DagonShoal.MaxCapacity) + ", and hurries them back.")
                     .At(GuideTarget.Skill(RoR2.SkillSlot.Primary))
                     .Teaches(PrimaryName),
                 GuideCard.Of("Tap or hold")
@@ -107,7 +106,7 @@ namespace GojoSatoruMod.Dagon.Content
 
         private static GuidePage Shark()
         {
-            string fish = GuideText.Number(6f);
+            string fish = GuideText.Number(DagonShoal.VolleySize);
 
             return GuidePage.Of("dagon.shark", "Red fish and the shark",
                 GuideCard.Of("Red fish hunt")
@@ -179,7 +178,7 @@ namespace GojoSatoruMod.Dagon.Content
         {
             // The climb length is used for the timeline's length, its end mark and the card text,
             // so one value keeps all three in step.
-            float climb = 3f;
+            float climb = DagonHoverController.LiftSeconds;
 
             return GuidePage.Of("dagon.hover", "The hang",
                 GuideCard.Of("Hang in the air")
@@ -214,7 +213,7 @@ namespace GojoSatoruMod.Dagon.Content
             return GuidePage.Of("dagon.horizon", "Your domain",
                 GuideCard.Of("The hand sign")
                     .Keys(GuideCap.Tap(GuideKey.Domain))
-                    .Say("{Domain}: you stand making a hand sign for " + GuideText.Seconds(2f) + ", even in mid-air, then the room seals round you.")
+                    .Say("{Domain}: you stand making a hand sign for " + GuideText.Seconds(DagonDomainState.CastDuration) + ", even in mid-air, then the room seals round you.")
                     .At(GuideTarget.Strip(GuideKey.Domain))
                     .Teaches(DomainName),
                 GuideCard.Of("One pool, shared out")

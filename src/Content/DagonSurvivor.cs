@@ -25,7 +25,7 @@ namespace GojoSatoruMod.Dagon.Content
                 "DagonMonsterMaster",
                 "DagonDisplay",
                 "Dagon",
-                "CODEX_DAGON_",
+                DagonLanguage.Prefix,
                 DagonLanguage.Colour,
                 95f,
                 new MixamoCharacterModel("Dagon", "dagon.model", "dagon", ModelScale, "dagon.anim"),
@@ -39,7 +39,7 @@ namespace GojoSatoruMod.Dagon.Content
                     {
                         Name = "DagonDeathSwarm", TokenSuffix = "PRIMARY",
                         State = typeof(States.DagonSwarmState), Icon = DagonAssets.SwarmIcon,
-                        Cooldown = Costs.SwarmCooldown, MaxStock = 12,
+                        Cooldown = Costs.SwarmCooldown, MaxStock = Components.DagonShoal.BaseCapacity,
                         // Stock is the whole meter, so the 0s cooldown is hidden.
                         MakeSkillDef = () =>
                         {
