@@ -179,12 +179,12 @@ namespace GojoSatoruMod.Dagon.Components
                         Mathf.Max(0f, wallsLifetime - stoodSeconds), DagonLanguage.Colour, ShellTint, 0);
                 DomainBarrierVisual.SpawnSeal(centre, DagonLanguage.Colour, CurrentRadius, GojoTechniqueStyle.Chant);
             }
-            catch (Exception throwable)
+            catch (Exception exception)
             {
                 if (!growFailureReported)
                 {
                     growFailureReported = true;
-                    Plugin.Log.LogWarning("domain pooling: horizon redraw failed scale=" + scale.ToString("0.00", CultureInfo.InvariantCulture) + " ex=" + throwable);
+                    Plugin.Log.LogWarning("domain pooling: horizon redraw failed scale=" + scale.ToString("0.00", CultureInfo.InvariantCulture) + " ex=" + exception);
                 }
             }
 

@@ -32,9 +32,9 @@ namespace GojoSatoruMod.Dagon.Components
         internal static void Launch(GameObject attacker, TeamIndex team, Vector3 position, Vector3 direction,
             float damage, bool crit, CharacterBody target, DagonFishBody worn)
         {
-            GameObject swarm = new GameObject("DagonFerociousFish");
-            swarm.transform.position = position;
-            DagonFerociousController controller = swarm.AddComponent<DagonFerociousController>();
+            GameObject host = new GameObject("DagonFerociousFish");
+            host.transform.position = position;
+            DagonFerociousController controller = host.AddComponent<DagonFerociousController>();
             controller.attacker = attacker;
             controller.attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
             Vector3 safeFirst = default(Vector3);
@@ -45,7 +45,7 @@ namespace GojoSatoruMod.Dagon.Components
                 position, WallMargin, ref safeFirst, ref launchRoom))
             {
                 position = safeFirst;
-                swarm.transform.position = safeFirst;
+                host.transform.position = safeFirst;
                 if (!launchWalledLogged)
                 {
                     launchWalledLogged = true;

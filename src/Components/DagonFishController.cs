@@ -293,12 +293,12 @@ namespace GojoSatoruMod.Dagon.Components
             if (!wallLogged)
             {
                 wallLogged = true;
-                string keeps = room != null && room.Caster
+                string keeper = room != null && room.Caster
                     ? room.Caster.GetDisplayName() : "none";
                 Plugin.Log.LogInfo(
                     "swarm: first fish stopped by a domain wall "
                     + FormattableString.Invariant(
-                        $"room={keeps} hunter={hunter}"));
+                        $"room={keeper} hunter={hunter}"));
             }
             DomainBarrier.Touch(room, ripple);
             Splash(at);

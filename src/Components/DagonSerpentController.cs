@@ -60,26 +60,26 @@ namespace GojoSatoruMod.Dagon.Components
         internal static void Launch(GameObject attacker, TeamIndex team, Vector3 origin, Vector3 direction,
             float damage, bool crit, CharacterBody quarry)
         {
-            var go = new GameObject("DagonSeaSerpent") { transform = { position = origin } };
-            var c = go.AddComponent<DagonSerpentController>();
-            c.attacker = attacker;
-            c.attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            c.team = team;
-            c.origin = origin;
-            c.head = origin;
-            c.direction = direction.normalized;
-            var flat = c.direction; flat.y = 0f;
-            c.flat = flat.sqrMagnitude > 0.01f ? flat.normalized : Vector3.forward;
-            c.damage = damage;
-            c.crit = crit;
-            c.target = quarry;
+            var host = new GameObject("DagonSeaSerpent") { transform = { position = origin } };
+            var controller = host.AddComponent<DagonSerpentController>();
+            controller.attacker = attacker;
+            controller.attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            controller.team = team;
+            controller.origin = origin;
+            controller.head = origin;
+            controller.direction = direction.normalized;
+            var flat = controller.direction; flat.y = 0f;
+            controller.flat = flat.sqrMagnitude > 0.01f ? flat.normalized : Vector3.forward;
+            controller.damage = damage;
+            controller.crit = crit;
+            controller.target = quarry;
             // The method group is cached once so Swim does not allocate a new delegate every
             // frame.
-            c.spine = c.Spine;
+            controller.spine = controller.Spine;
             // Seeds the trail at arc 0, so Sample always has a point.
-            c.Push(origin, 0f);
-            c.body = DagonFishBody.Create(DagonFishBody.Kind.Serpent, "DagonSeaSerpentBody", BodyLength);
-            c.Swim();
+            controller.Push(origin, 0f);
+            controller.body = DagonFishBody.Create(DagonFishBody.Kind.Serpent, "DagonSeaSerpentBody", BodyLength);
+            controller.Swim();
         }
 
         void FixedUpdate()
@@ -110,8 +110,8 @@ namespace GojoSatoruMod.Dagon.Components
             var heading = direction; heading.y = 0f;
             if (heading.sqrMagnitude > 0.01f) flat = heading.normalized;
             var from = head;
-            var to2 = head + direction * (Speed * dt);
-            if (Physics.Linecast(from, to2, out var wall, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            var next = head + direction * (Speed * dt);
+            if (Physics.Linecast(from, next, out var wall, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 // Steep surfaces end the serpent at the impact point.
                 if (wall.normal.y < SlideNormalY) { Finish(wall.point); return; }
@@ -119,9 +119,9 @@ namespace GojoSatoruMod.Dagon.Components
                 if (slid.sqrMagnitude > 0.0001f) direction = slid.normalized;
                 // The head is lifted 0.4 off the surface it hit, so the next linecast does not
                 // start inside it.
-                to2 = wall.point + wall.normal * 0.4f;
+                next = wall.point + wall.normal * 0.4f;
             }
-            head = to2;
+            head = next;
             // Arc length is the distance actually moved, which is shorter after a slide. The trail
             // arcs stay increasing.
             travelled += (head - from).magnitude;

@@ -85,9 +85,9 @@ namespace GojoSatoruMod.Dagon.Components
             float damage,
             bool crit)
         {
-            GameObject head = new GameObject("DagonTideWave");
-            head.transform.position = origin;
-            DagonTideWaveController controller = head.AddComponent<DagonTideWaveController>();
+            GameObject host = new GameObject("DagonTideWave");
+            host.transform.position = origin;
+            DagonTideWaveController controller = host.AddComponent<DagonTideWaveController>();
             controller.attacker = attacker;
             controller.team = team;
             controller.centre = origin;

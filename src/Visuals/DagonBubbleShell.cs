@@ -344,13 +344,13 @@ namespace GojoSatoruMod.Dagon.Visuals
             int walls = 0;
             for (int i = 0; i < ShellSpans.Length; i++)
             {
-                Color clothing =
+                Color wallColour =
                     DagonLanguage.Colour;
-                clothing.a = ShellAlphas[i];
+                wallColour.a = ShellAlphas[i];
                 var skin =
                     GojoEffectVisual.BuildSkin(
                         "matDagonBubbleWall" + i,
-                        clothing,
+                        wallColour,
                         i == 0
                             ? JujutsuFxLayer.Veil
                             : JujutsuFxLayer.Body,
@@ -377,7 +377,7 @@ namespace GojoSatoruMod.Dagon.Visuals
                     wallObject,
                     skin.Material);
                 shellMaterials[i] = skin.Material;
-                shellColours[i] = clothing;
+                shellColours[i] = wallColour;
                 walls++;
             }
 

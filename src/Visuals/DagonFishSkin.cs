@@ -190,22 +190,22 @@ namespace GojoSatoruMod.Dagon.Visuals {
       colour = Color.Lerp(colour, palette.Belly, Mathf.Clamp01(band * bandStrength * 1.2f));
       //A thin dark lateral line along the flank, from behind the head to
       //before the tail.
-      var heat = (u > 0.16f && u < 0.92f)
+      var lateralLine = (u > 0.16f && u < 0.92f)
         ? Mathf.Exp(-Sq((side - 0.55f) / 0.022f)) * 0.45f
         : 0f;
-      colour = Color.Lerp(colour, Ink, heat);
+      colour = Color.Lerp(colour, Ink, lateralLine);
       //A few dark slanted gill slits behind the head.
-      var bloom = 0f;
-      var cracks = serpentStyle ? 5 : 2;
-      for (var crack = 0; crack < cracks; crack++) {
-        var start = (serpentStyle ? 0.12f : 0.15f) + crack * (serpentStyle ? 0.03f : 0.03f);
+      var gill = 0f;
+      var slits = serpentStyle ? 5 : 2;
+      for (var slit = 0; slit < slits; slit++) {
+        var start = (serpentStyle ? 0.12f : 0.15f) + slit * (serpentStyle ? 0.03f : 0.03f);
         // The slit leans with side, so each gill slit is slanted rather than a straight ring
         // around the body.
         var line = Mathf.Abs(u - start - (side - 0.55f) * 0.06f);
-        bloom = Mathf.Max(bloom, Mathf.Clamp01(1f - line * 110f)
+        gill = Mathf.Max(gill, Mathf.Clamp01(1f - line * 110f)
           * Mathf.Exp(-Sq((side - 0.55f) / (serpentStyle ? 0.17f : 0.17f))));
       }
-      colour = Color.Lerp(colour, Ink, bloom * 0.75f);
+      colour = Color.Lerp(colour, Ink, gill * 0.75f);
       //Banded seams (shark, isopod): dark rings between body segments.
       if (palette.Seams != null) {
         var seam = 0f;
