@@ -197,7 +197,7 @@ namespace GojoSatoruMod.Dagon.Components
             const float full = BodyLength * 2.5f;
             var ramp = Mathf.Clamp01(travelled / full);
             var pulse = Mathf.Sin(Time.time * 9f) * ramp;
-            var width = Mathf.Lerp(3f, 12f, ramp) + FloorClearance * pulse;
+            var width = Mathf.Lerp(3f, 12f, ramp) + 2.5f * pulse;
             var height = Mathf.Lerp(4f, 18f, ramp) + 3.5f * pulse;
             body.Redraw(spine, direction, width, height);
         }

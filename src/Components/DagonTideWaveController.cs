@@ -351,7 +351,7 @@ namespace GojoSatoruMod.Dagon.Components
             JujutsuImpact.Strike(at + Vector3.up, Vector3.up,
                                  Dagon.Content.DagonLanguage.Colour, 2f, 0.45f, true, true);
             JujutsuMotes.Burst(at, Vector3.up, Dagon.Content.DagonLanguage.Colour,
-                               WallProbeLift, JujutsuMoteKind.Branch, 5);
+                               1.6f, JujutsuMoteKind.Branch, 5);
         }
 
         private void Splash()
