@@ -279,7 +279,7 @@ namespace GojoSatoruMod.Dagon.Components
             if (heldSeconds >= HoldSeconds) EndHere(Centre());
         }
 
-        // The lens follows the victim, so the pair never rises at a stale anchor.
+        // The anchor follows the victim, so the pair never rises at a stale one.
         private void Track()
         {
             Vector3 at = Centre();

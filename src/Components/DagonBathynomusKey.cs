@@ -5,18 +5,14 @@ using UnityEngine;
 namespace GojoSatoruMod.Dagon.Components
 {
     /// <summary>
-    /// Recall rides the Special key, and held the second the crab
-    /// leaves the hand, so this watches recharge.
+    /// Recall rides the Special key: a fresh press while the pair is out
+    /// and Special has no stock left crushes early.
     ///
-    /// Recharge only climbs once a successful Special cast leaves
-    /// stocks full. The thrown spirit never casts - Throw() fires on
-    /// the stock its primary spent - so recalling off recharge left
-    /// Special dead to input for as long as the fish was out.
+    /// Special's recharge is held for as long as the pair is out, so the
+    /// key stays free for the recall until that throw resolves.
     ///
-    /// On your own body: the wearer, or whoever else it was stolen
-    /// into, watches from theirs - the server fires no skill input at
-    /// that body, and demanding it offered a recall nobody could
-    /// serve.
+    /// Only the player's own body, where it has authority, watches its
+    /// key; a client sends the recall on to the server.
     /// </summary>
     internal sealed class DagonBathynomusKey : MonoBehaviour
     {
@@ -109,8 +105,8 @@ namespace GojoSatoruMod.Dagon.Components
             {
                 return;
             }
-            // Bodyswap keeps its meaning: while the wearer still holds
-            // stocks, the press swaps and asks nothing.
+            // While Special still holds stock, the press is a cast of its
+            // own and recalls nothing.
             if (special && special.stock > 0)
             {
                 return;

@@ -25,17 +25,17 @@ namespace GojoSatoruMod.Dagon.Components
         internal const float SplashCoefficient = 2.5f;
         private const float SplashRadialForce = 2400f;
         private const float SplashUpwardForce = 600f;
-        // Water partes; the pop is one clean proc, not a second cast.
+        // The pop is one clean proc, not a second cast.
         private const float SplashProcCoefficient = 0.5f;
 
         private static bool hooked;
-        // One-off evidence lines - what this gets wrong, logged once.
+        // Each of these lines is logged once.
         private static bool weatherLogged;
         private static bool critLogged;
         private static bool orphanLogged;
 
-        // Who wrapped whom, so the pop can bill the caster instead of
-        // an empty seat when the wearer broke the blow.
+        // Who wrapped whom, so the pop can credit the caster rather
+        // than the wearer that took the blow.
         private struct Wrap
         {
             internal GameObject Caster;
@@ -66,7 +66,7 @@ namespace GojoSatoruMod.Dagon.Components
                 return;
             }
             TeamIndex team = caster.teamComponent ? caster.teamComponent.teamIndex : TeamIndex.Player;
-            // Lying down records a wrap that can never fire.
+            // Wraps whose bubble is already gone are dropped first.
             Forget();
             int wrapped = 0;
             // TeamComponent's own registry is where teams live; a hard
@@ -142,8 +142,8 @@ namespace GojoSatoruMod.Dagon.Components
             // Cleared before the splash, so a splash that re-enters TakeDamage cannot pop the same
             // wearer twice.
             wearer.ClearTimedBuffs(DagonBuffs.Bubble.buffIndex);
-            // A wrap routed elsewhere can reach a wearer the bubble
-            // never folded; Splash answers then, and bills no caster.
+            // A wearer with no recorded wrap still splashes; Splash then
+            // credits no caster.
             Wrap wrap;
             // A miss leaves a default Wrap with no caster and zero damage, which Splash fills from
             // the wearer.
@@ -220,8 +220,8 @@ namespace GojoSatoruMod.Dagon.Components
             // Example: with no wrap and wearer damage 12, the splash deals 12 × 2.5 = 30.
             float damage = wrap.Damage > 0f ? wrap.Damage : wearer.damage * SplashCoefficient;
             Vector3 heart = wearer.corePosition;
-            // Rolled once for the whole pop - several seats of one
-            // command must not turn one coin-flip into several.
+            // Rolled once for the whole pop, so one burst is one
+            // coin-flip however many it hits.
             CharacterBody roller = wrap.Caster ? wrap.Caster.GetComponent<CharacterBody>() : null;
             if (!roller)
             {
@@ -239,8 +239,7 @@ namespace GojoSatoruMod.Dagon.Components
                 SplashRadialForce, SplashUpwardForce, crit,
                 SplashProcCoefficient, DamageTypeCombo.GenericUtility,
                 DagonLanguage.Colour, true);
-            // What the spray struck also takes the hand's own sickness,
-            // at the Soaked that drew it.
+            // What the spray reaches is Soaked as well.
             DagonSoaked.SoakSphere(team, heart, SplashRadius, DagonSoaked.SplashSeconds);
         }
 

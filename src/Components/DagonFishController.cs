@@ -379,7 +379,7 @@ namespace GojoSatoruMod.Dagon.Components
                 24f + 7f * twitch);
         }
 
-        // The swim's spine: the nose at the ride's line, the tail
+        // The swim's spine: the nose at the fish's place, the tail
         // trailing, the body bending side to side.
         private Vector3 Spine(float t)
         {

@@ -585,7 +585,7 @@ namespace GojoSatoruMod.Dagon.Components
 
             internal System.Func<float, Vector3> Spine;
 
-            // The circuit's own frame, rebuilt by each Hang before Spine is read.
+            // The fish's own frame, rebuilt by each Hang before Spine is read.
             internal Vector3 Nose;
             internal Vector3 Forward;
             internal Vector3 Side;

@@ -48,8 +48,8 @@ namespace GojoSatoruMod.Dagon.Components
             wasTideHeld = Edge(JujutsuConfig.SideSkill2Key, wasTideHeld, tideSkill, TideUnfired());
         }
 
-        // Unfired, not unfinished: between the dive landing and the wave being cast is
-        // the whole re-press window, and a wave already cast is exactly what a press wants.
+        // Unfired, not unfinished: between the cast starting and the wave going out is
+        // the whole refused window, and a wave already out is free to be pressed again.
         private bool TideUnfired()
         {
             var machine = tideSkill ? tideSkill.stateMachine : null;

@@ -12,8 +12,8 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 namespace GojoSatoruMod.Dagon.States {
-  // Secondary – Isopoda: the shared windup cast (DagonCastState.TakeClip),
-  // firing the crustacean core at the body under the crosshair, or at the
+  // Special – Bathynomus: the shared windup cast (DagonCastState.TakeClip),
+  // sending the isopod pair at the body under the crosshair, or at the
   // nearest target around the aim point otherwise
   // (DagonBathynomusController.Launch).
   [PublicAPI]

@@ -30,7 +30,7 @@ namespace GojoSatoruMod.Dagon.States
             base.OnEnter();
             characterBody.SetAimTimer(0.9f);
             // Without this the client would replace the sender's aim with its own.
-            if (!fromWire) // aim ray sent mid-swallow arrives in OnDeserialize, before OnEnter
+            if (!fromWire) // an aim ray sent with the state arrives in OnDeserialize, before OnEnter
             {
                 Ray aim = GetAimRay();
                 aimOrigin = aim.origin; aimDirection = aim.direction;

@@ -59,7 +59,7 @@ namespace GojoSatoruMod.Dagon.States
             // Keeps the aim pose for one extra base duration past the cast.
             characterBody.SetAimTimer(duration + BaseDuration);
             // Clients rebuild aim and order from the wire.
-            if (!fromWire) // order sent mid-swallow arrives in OnDeserialize, before OnEnter
+            if (!fromWire) // an order sent with the state arrives in OnDeserialize, before OnEnter
             {
                 Ray aim = GetAimRay();
                 aimOrigin = aim.origin; aimDirection = aim.direction;
